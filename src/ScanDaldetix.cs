@@ -1,0 +1,12 @@
+namespace evleVex
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor and holds no state.
+    /// </summary>
+    internal class ScanDaldetix
+    {
+        public ScanDaldetix()
+        {
+        }
+    }
+}
