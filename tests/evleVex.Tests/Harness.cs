@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace evleVex.Tests
+{
+    /// <summary>
+    /// Starts the program as evleVexApplication does (MainForm with a saved Preference.conf) and
+    /// talks to its HTTP server as the booking page does.
+    /// </summary>
+    internal static class Harness
+    {
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Settings as a first start makes them, on a free port, with no encoder and no DUDE.</summary>
+        public static Preference NewPreference()
+        {
+            var preference = new Preference(Guid.Empty, false, FreePort());
+            preference.KeyType = "";
+            preference.TicketStart = false;
+            return preference;
+        }
+
+        public static string ConfPath => Application.UserAppDataPath + "\\Preference.conf";
+
+        /// <summary>Saves the settings where MainForm loads them, creates MainForm (which starts the service) and waits for the port.</summary>
+        public static MainForm Start(Preference preference)
+        {
+            Directory.CreateDirectory(Application.UserAppDataPath);
+            File.Delete(ConfPath);
+            using (var stream = File.OpenWrite(ConfPath))
+                preference.SaveToStream(stream);
+            var form = new MainForm();
+            WaitForPort(Setting.Preference.Port);
+            return form;
+        }
+
+        public static void Stop(MainForm form)
+        {
+            form.StopService();
+            form.Dispose();
+        }
+
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            throw new TimeoutException("nothing listens on " + port);
+        }
+
+        public static string Get(string path)
+        {
+            using (var client = new WebClient())
+                return client.DownloadString(Url(path));
+        }
+
+        /// <summary>POSTs the fields form-encoded, as the booking page does, and returns the answer's body.</summary>
+        public static string Post(string link, params string[] nameValues)
+        {
+            var body = new StringBuilder();
+            for (int i = 0; i < nameValues.Length; i += 2)
+            {
+                if (body.Length > 0)
+                    body.Append('&');
+                body.Append(nameValues[i]).Append('=').Append(Uri.EscapeDataString(nameValues[i + 1]));
+            }
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                try
+                {
+                    return client.UploadString(Url(link), body.ToString());
+                }
+                catch (WebException e) when (e.Response != null)
+                {
+                    using (var reader = new StreamReader(e.Response.GetResponseStream()))
+                        return reader.ReadToEnd();
+                }
+            }
+        }
+
+        private static string Url(string path) => $"http://127.0.0.1:{Setting.Preference.Port}{path}";
+    }
+}
