@@ -165,6 +165,27 @@ namespace evleVex
                 Setting.Log(log);
             }
         }
+        public void StartComServer()
+        {
+            try
+            {
+                server = new CFD_DUDE();
+                server.OnError += Serv_OnError;
+                server.OnScriptRowExecute += Serv_OnScriptRowExecute;
+                server.OnSendCommand += Serv_OnSendCommand;
+                server.OnReceiveAnswer += Serv_OnReceiveAnswer;
+                isComServerStarted = true;
+                lastErrorCode = 0;
+                lastErrorMessage = "";
+            }
+            catch (Exception ex)
+            {
+                isComServerStarted = false;
+                lastErrorCode = -1;
+                lastErrorMessage = ex.Message;
+            }
+        }
+
         private int StopCOMServer()
         {
             try
