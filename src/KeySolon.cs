@@ -172,9 +172,7 @@ namespace evleVex
                         ErrorMessage += (StartDate == "" ? "StartDate is empty or missing;" : "");
                         ErrorMessage += (EndDate == "" ? "EndDate is empty or missing;" : "");
                         break;
-                    // The case-sensitive action here is "DeleteCard", while Execute only handles
-                    // "deleteReservation", so neither name passes both switches.
-                    case "DeleteCard":
+                    case "deleteReservation":
                         ReservationID = _KeyPostJson.ContainsKey("ReservationId") ? _KeyPostJson["ReservationId"] : "";
                         ErrorMessage = (ReservationID == "" ? "ReservationId is empty or missing" : "");
                         break;
