@@ -713,8 +713,7 @@ namespace evleVex
                 // of the fields are the same for both.
                 command = isAdd ? "403" : "404";
                 parameters = isAdd ? "\\\"clientId\\\":\\\"" + EscapeParam(_ClientId) + "\\\"" : "\\\"reservationId\\\":\\\"" + EscapeParam(_ReservationId) + "\\\"";
-                // Uses "hh", a 12-hour clock, with no AM/PM marker.
-                parameters += ",\\\"reservationDate\\\":\\\"" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + "\\\"";
+                parameters += ",\\\"reservationDate\\\":\\\"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\\\"";
                 parameters += ",\\\"beginDate\\\":\\\"" + EscapeParam(_StartDate) + "\\\"";
                 parameters += ",\\\"endDate\\\":\\\"" + EscapeParam(_EndDate) + "\\\"";
                 parameters += ",\\\"details\\\":\\\"\\\"";

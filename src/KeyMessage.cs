@@ -53,6 +53,16 @@ namespace evleVex
             lblMessage.Text = message;
         }
 
+        /// <summary>
+        /// In "Show" mode the form lives on a thread with no message loop; the messages waiting
+        /// for it (painting, the Anuleaza click) are handled here, where the key code refreshes it.
+        /// </summary>
+        public override void Refresh()
+        {
+            base.Refresh();
+            Application.DoEvents();
+        }
+
         private void btnCancel_Click(object sender, EventArgs e)
         {
             IsClosed = true;

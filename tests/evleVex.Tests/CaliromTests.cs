@@ -1,0 +1,128 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace evleVex.Tests
+{
+    /// <summary>Calirom and Calirom V2 key jobs (J14, J15) through the program's HTTP server against the lock-server stand-in.</summary>
+    public class CaliromTests
+    {
+        /// <summary>Starts the stand-in on a free port (cards for the encoder follow the port) and returns the port.</summary>
+        private static int StartLockServer(string protocol, params string[] cards)
+        {
+            int port = Harness.FreePort();
+            string[] args = new[] { protocol, port.ToString() }.Concat(cards).ToArray();
+            new Thread(() => LockServer.Program.Serve(args)) { IsBackground = true }.Start();
+            Harness.WaitForPort(port);
+            return port;
+        }
+
+        private static Preference CaliromV2Preference(params string[] cards)
+        {
+            var pref = Harness.NewPreference();
+            pref.KeyType = "Calirom V2";
+            pref.KeyCommunicationSocket = true;
+            pref.PostKeyIp = "127.0.0.1";
+            pref.PostKeyPort = StartLockServer("CaliromV2", cards).ToString();
+            pref.APIVersion = "1.1";
+            pref.APIReceptionIP = "192.168.1.20";
+            pref.APITimeOut = "1";
+            return pref;
+        }
+
+        private static JObject Post(Preference pref, Dictionary<string, string> message)
+        {
+            return JObject.Parse(Harness.Post(pref.PostKeyLink, pref.PostKeyMessage, JsonConvert.SerializeObject(message)));
+        }
+
+        private static Dictionary<string, string> WriteKeyForTwoRooms()
+        {
+            var rooms = new[]
+            {
+                new { ID = "P1", RoomNo = "101", EndDate = "2030-06-05 12:00", PMS_firstName = "Ion", PMS_lastName = "Popescu", NumberOfCards = 1 },
+                new { ID = "P2", RoomNo = "102", EndDate = "2030-06-05 12:00", PMS_firstName = "Ion", PMS_lastName = "Popescu", NumberOfCards = 1 },
+            };
+            return new Dictionary<string, string> { { "Action", "writeKey" }, { "Token", "t1" }, { "RoomsNumber", JsonConvert.SerializeObject(rooms) } };
+        }
+
+        private static string RoomsData(JObject answer)
+        {
+            return string.Join(" ", answer["RoomsData"].Select(r => r["PMS_ID"] + ":" + r["ReservationId"] + ":" + r["CardNumber"]));
+        }
+
+        [Fact]
+        public void CaliromV2_WritesKeyThenReadsTheCardsReservation()
+        {
+            var pref = CaliromV2Preference("1001", "1002", "1001");
+            var form = Harness.Start(pref);
+            try
+            {
+                JObject written = Post(pref, WriteKeyForTwoRooms());
+                Assert.Equal("success", (string)written["status"]);
+                Assert.Equal("P1:1:1001 P2:2:1002", RoomsData(written));
+
+                JObject read = Post(pref, new Dictionary<string, string> { { "Action", "getCardReservation" }, { "Token", "t1" } });
+                Assert.Equal("success", (string)read["status"]);
+                Assert.Equal("Room", (string)read["cardType"]);
+                Assert.Equal("1001", (string)read["cardNumber"]);
+                Assert.Equal("1", (string)read["reservationID"]);
+                Assert.Equal("P1", (string)read["PMS_ID"]);
+            }
+            finally
+            {
+                Harness.Stop(form);
+            }
+        }
+
+        [Fact]
+        public void CaliromV2_CardReadTwiceInOneWriteWaitsForAnother()
+        {
+            var pref = CaliromV2Preference("1001", "1001", "1002");
+            var form = Harness.Start(pref);
+            try
+            {
+                JObject written = Post(pref, WriteKeyForTwoRooms());
+                Assert.Equal("success", (string)written["status"]);
+                Assert.Equal("P1:1:1001 P2:2:1002", RoomsData(written));
+            }
+            finally
+            {
+                Harness.Stop(form);
+            }
+        }
+
+        [Fact]
+        public void Calirom_UpdateReservationAddsClientAndReservation()
+        {
+            var pref = Harness.NewPreference();
+            pref.KeyType = "Calirom";
+            pref.KeyCommunicationSocket = true;
+            pref.KeyCommunicationSerial = false;
+            pref.PostKeyIp = "127.0.0.1";
+            pref.PostKeyPort = StartLockServer("Calirom").ToString();
+            var form = Harness.Start(pref);
+            try
+            {
+                // The serial reader is not needed for an update; it counts as configured without
+                // StartService opening a port.
+                Setting.Preference.KeyCommunicationSerial = true;
+                JObject answer = Post(pref, new Dictionary<string, string>
+                {
+                    { "Action", "updateReservation" }, { "Token", "t1" }, { "Room", "12" }, { "Client", "Ion Popescu" },
+                    { "StartYear", "30" }, { "StartMonth", "06" }, { "StartDay", "01" }, { "StartHour", "14" }, { "StartMinute", "00" },
+                    { "EndYear", "30" }, { "EndMonth", "06" }, { "EndDay", "05" }, { "EndHour", "12" }, { "EndMinute", "00" },
+                });
+                Assert.Equal("success", (string)answer["status"]);
+                Assert.Equal("1", (string)answer["reservationID"]);
+                Assert.Equal("1", (string)answer["ClientId"]);
+            }
+            finally
+            {
+                Harness.Stop(form);
+            }
+        }
+    }
+}
