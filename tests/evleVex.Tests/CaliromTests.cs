@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,23 +9,13 @@ namespace evleVex.Tests
     /// <summary>Calirom and Calirom V2 key jobs (J14, J15) through the program's HTTP server against the lock-server stand-in.</summary>
     public class CaliromTests
     {
-        /// <summary>Starts the stand-in on a free port (cards for the encoder follow the port) and returns the port.</summary>
-        private static int StartLockServer(string protocol, params string[] cards)
-        {
-            int port = Harness.FreePort();
-            string[] args = new[] { protocol, port.ToString() }.Concat(cards).ToArray();
-            new Thread(() => LockServer.Program.Serve(args)) { IsBackground = true }.Start();
-            Harness.WaitForPort(port);
-            return port;
-        }
-
         private static Preference CaliromV2Preference(params string[] cards)
         {
             var pref = Harness.NewPreference();
             pref.KeyType = "Calirom V2";
             pref.KeyCommunicationSocket = true;
             pref.PostKeyIp = "127.0.0.1";
-            pref.PostKeyPort = StartLockServer("CaliromV2", cards).ToString();
+            pref.PostKeyPort = Harness.StartLockServer("CaliromV2", cards).ToString();
             pref.APIVersion = "1.1";
             pref.APIReceptionIP = "192.168.1.20";
             pref.APITimeOut = "1";
@@ -102,7 +91,7 @@ namespace evleVex.Tests
             pref.KeyCommunicationSocket = true;
             pref.KeyCommunicationSerial = false;
             pref.PostKeyIp = "127.0.0.1";
-            pref.PostKeyPort = StartLockServer("Calirom").ToString();
+            pref.PostKeyPort = Harness.StartLockServer("Calirom").ToString();
             var form = Harness.Start(pref);
             try
             {

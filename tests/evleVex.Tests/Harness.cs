@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -55,6 +54,8 @@ namespace evleVex.Tests
         public static void Stop(MainForm form)
         {
             form.StopService();
+            // Mono's NotifyIcon does not join the components container, so the form's Dispose leaves the tray icon behind.
+            ((NotifyIcon)typeof(MainForm).GetField("mNotifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Dispose();
             form.Dispose();
         }
 
@@ -73,6 +74,16 @@ namespace evleVex.Tests
                 }
             }
             throw new TimeoutException("nothing listens on " + port);
+        }
+
+        /// <summary>Starts the lock-server stand-in for the protocol on a free port (further arguments follow the port) and returns the port.</summary>
+        public static int StartLockServer(string protocol, params string[] arguments)
+        {
+            int port = FreePort();
+            string[] args = new[] { protocol, port.ToString() }.Concat(arguments).ToArray();
+            new Thread(() => LockServer.Program.Serve(args)) { IsBackground = true }.Start();
+            WaitForPort(port);
+            return port;
         }
 
         public static string Get(string path)

@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace evleVex.Tests
@@ -7,16 +5,6 @@ namespace evleVex.Tests
     /// <summary>Key jobs through the program's HTTP server against the lock-server stand-in.</summary>
     public class LockTests
     {
-        /// <summary>Starts the stand-in for the protocol on a free port (extra arguments follow the port) and returns the port.</summary>
-        private static int StartLockServer(string protocol, params string[] arguments)
-        {
-            int port = Harness.FreePort();
-            string[] args = new[] { protocol, port.ToString() }.Concat(arguments).ToArray();
-            new Thread(() => LockServer.Program.Serve(args)) { IsBackground = true }.Start();
-            Harness.WaitForPort(port);
-            return port;
-        }
-
         private static Preference KeyPreference(string keyType)
         {
             var pref = Harness.NewPreference();
@@ -31,7 +19,7 @@ namespace evleVex.Tests
             pref.KeyCommunicationSerial = false;
             pref.KeyCommunicationSocket = true;
             pref.PostKeyIp = "127.0.0.1";
-            pref.PostKeyPort = StartLockServer("Salto").ToString();
+            pref.PostKeyPort = Harness.StartLockServer("Salto").ToString();
             var form = Harness.Start(pref);
             try
             {
@@ -50,7 +38,7 @@ namespace evleVex.Tests
             pref.AdelSource = "IK";
             pref.AdelTarget = "IP";
             pref.PostKeyIp = "127.0.0.1";
-            pref.PostKeyPort = StartLockServer("Adel").ToString();
+            pref.PostKeyPort = Harness.StartLockServer("Adel").ToString();
             var form = Harness.Start(pref);
             try
             {
@@ -68,7 +56,7 @@ namespace evleVex.Tests
         {
             var pref = KeyPreference("Visioline");
             pref.VisiolineIP = "127.0.0.1";
-            pref.VisiolinePort = StartLockServer("Visioline").ToString();
+            pref.VisiolinePort = Harness.StartLockServer("Visioline").ToString();
             var form = Harness.Start(pref);
             try
             {
@@ -89,7 +77,7 @@ namespace evleVex.Tests
         {
             var pref = KeyPreference("Solon.RM");
             pref.SolonIP = "127.0.0.1";
-            pref.SolonPort = StartLockServer("Solon", "1234").ToString();
+            pref.SolonPort = Harness.StartLockServer("Solon", "1234").ToString();
             pref.SolonAuthCode = authCode;
             return pref;
         }
