@@ -47,6 +47,9 @@ namespace evleVex.Tests
                 ((NumericUpDown)dialog.Controls.Find("Port", true)[0]).Value = port;
                 ((ComboBox)dialog.Controls.Find("KeyType", true)[0]).SelectedItem = Constants.KEY_TYPE_VISIOLINE;
                 ((ComboBox)dialog.Controls.Find("TicketType", true)[0]).SelectedItem = Constants.TICKET_TYPE_FILE;
+                // Calirom needs both: each box is ticked as a click does.
+                foreach (var name in new[] { "KeyCommunicationSocket", "KeyCommunicationSerial" })
+                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog.Controls.Find(name, true)[0], new object[] { EventArgs.Empty });
             }, "OK");
             var saved = Reload();
             foreach (var p in new[] { Setting.Preference, saved })
@@ -54,6 +57,7 @@ namespace evleVex.Tests
                 Assert.Equal(port, p.Port);
                 Assert.Equal(Constants.KEY_TYPE_VISIOLINE, p.KeyType);
                 Assert.Equal(Constants.TICKET_TYPE_FILE, p.TicketType);
+                Assert.True(p.KeyCommunicationSocket && p.KeyCommunicationSerial);
             }
             form.StartService();
             Harness.WaitForPort(port);
