@@ -46,6 +46,11 @@ namespace evleVex
             try
             {
                 pr = new DocumentReaderDevice();
+                pr.AuthBegin += new EventHandler<AuthEventArgs>(AuthBegin);
+                pr.AuthFinished += new EventHandler<AuthEventArgs>(AuthFinished);
+                pr.AuthWaitForInput += new EventHandler<AuthEventArgs>(AuthWaitForInput);
+                pr.ReadBegin += new EventHandler<FileEventArgs>(ReadBegin);
+                pr.ReadFinished += new EventHandler<FileEventArgs>(ReadFinished);
             }
             catch (Exception e)
             {
@@ -140,9 +145,9 @@ namespace evleVex
         // Starting the read action
         public void Read()
         {
-        	if (ReadCtrl != null)
+        	if (ReadCtrl != null || Card != null)
         	{
-        		ReadCtrl.Wait();
+        		ReadCtrl?.Wait();
         		ReadCtrl = null;
         		if (Card != null)
         		{
@@ -193,13 +198,15 @@ namespace evleVex
             // previous card.
             FaceDoc = null;
             ECardTask EcardTask = new ECardTask();
+            EcardTask.Add(FileId.All);
             try
             {
-            	// If StartRead throws, the error is swallowed and ReadCtrl stays null.
+            	// If StartRead throws, its message goes to ErrorMessage and ReadCtrl stays null.
             	ReadCtrl = Reader.StartRead(Card, EcardTask);
             }
-            catch (General)
+            catch (General generalException)
             {
+            	_ErrorMessage = generalException.Message;
             }
          }				
 				

@@ -83,7 +83,6 @@ namespace evleVex
         {
             if (deviceIsConnected)
             {
-                documentReaderDevice.Dispose();
                 documentReaderDevice.Close();
                 deviceIsConnected = false;
             }
@@ -91,7 +90,7 @@ namespace evleVex
 
         public void Stop()
         {
-            taskControl.Stop();
+            taskControl?.Stop();
         }
 
         /// <summary>
@@ -230,9 +229,10 @@ namespace evleVex
             get {
                 // -1 means there is no task, either before a scan or after CloseScan. Any other
                 // value comes from the task itself.
-                if (taskControl == null)
+                TaskControl task = taskControl;
+                if (task == null)
                     return -1;
-                return taskControl.GetState();
+                return task.GetState();
             }
         }
 

@@ -27,6 +27,12 @@ namespace Pr22
         public event EventHandler<ImageEventArgs> ImageScanned;
         public event EventHandler<PageEventArgs> ScanFinished;
         public event EventHandler<PageEventArgs> DocFrameFound;
+        // Chip reading: the stand-in has no card, so these are never raised.
+        public event EventHandler<AuthEventArgs> AuthBegin;
+        public event EventHandler<AuthEventArgs> AuthFinished;
+        public event EventHandler<AuthEventArgs> AuthWaitForInput;
+        public event EventHandler<FileEventArgs> ReadBegin;
+        public event EventHandler<FileEventArgs> ReadFinished;
 
         internal string Folder;
 

@@ -9,6 +9,8 @@ namespace Pr22.ECardHandling
 {
     public enum AuthProcess { BAC, BAP, PACE }
 
+    public enum FileId { All }
+
     public class File
     {
         public int Id;

@@ -1,6 +1,7 @@
 // Stand-in for the Pr22 document-reader SDK: scanner, engine and e-card tasks. The stand-in
 // runs every task at once, so a TaskControl is always finished.
 using System.Collections.Generic;
+using Pr22.ECardHandling;
 using Pr22.Imaging;
 using Pr22.Processing;
 
@@ -43,6 +44,13 @@ namespace Pr22.Task
 
     public class ECardTask
     {
+        internal readonly List<FileId> Files = new List<FileId>();
+
+        public ECardTask Add(FileId file)
+        {
+            Files.Add(file);
+            return this;
+        }
     }
 
     public class TaskControl
