@@ -33,12 +33,12 @@ namespace evleVex
         {
             _TcpConnectionData.IP = Setting.Preference.PostKeyIp;
             _TcpConnectionData.Port = Setting.Preference.PostKeyPort;
-            _Socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             _SourceAddress = Setting.Preference.AdelSource;
             _TargetAddress = Setting.Preference.AdelTarget;
-            // IPAddress.Parse and int.Parse throw on a malformed setting before any connect
-            // attempt.
+            // IPAddress.Parse and int.Parse throw on a malformed setting before the socket is
+            // created.
             IPEndPoint IPE_END_POINT = new System.Net.IPEndPoint(IPAddress.Parse(_TcpConnectionData.IP), int.Parse(_TcpConnectionData.Port));
+            _Socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             try
             {
@@ -46,8 +46,9 @@ namespace evleVex
             }
             catch (SocketException e)
             {
-                // The socket error is rethrown as a plain Exception carrying only the message, so
-                // callers cannot catch SocketException here.
+                // The socket is closed, and the error is rethrown as a plain Exception carrying
+                // only the message, so callers cannot catch SocketException here.
+                _Socket.Close();
                 throw new Exception(e.Message);
             }
         }
@@ -172,9 +173,11 @@ namespace evleVex
         /// </summary>
         public void OpenSocket()
         {
-            // The constructor has already connected this socket, and the socket is closed on
-            // failure here, so after a failed call a new instance is needed.
+            // A connected or closed socket can't connect again, so the old one is closed and a
+            // new one connects; this works after the constructor and after CloseSocket alike.
             IPEndPoint IPE_END_POINT = new System.Net.IPEndPoint(IPAddress.Parse(_TcpConnectionData.IP), int.Parse(_TcpConnectionData.Port));
+            _Socket.Close();
+            _Socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             try
             {

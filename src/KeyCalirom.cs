@@ -352,7 +352,7 @@ namespace evleVex
             if (!isReadingKey) return;
 
             // Extra bytes beyond 7 in the same chunk are discarded, not kept for the next card.
-            for (int i = 0; i < bytesToRead; i++)
+            for (int i = 0; i < noRead; i++)
             {
                 if (_KeyCardBytesRead >= 7) break;
                 _KeyCardRead[_KeyCardBytesRead] = KeyReceived[i];
@@ -417,7 +417,11 @@ namespace evleVex
             _CurrentCardRead = 0;
             _KeyMessageForm = new KeyMessage("ShowDialog");
             _KeyMessageForm.SetRoom(_Rooms[0].RoomNo);
-            _KeyMessageForm.ShowDialog(new Form { TopMost = false });
+            using (Form owner = new Form { TopMost = false })
+            {
+                _KeyMessageForm.ShowDialog(owner);
+            }
+            _KeyMessageForm.Dispose();
 
             if (_KeyMessageForm.DialogResult == DialogResult.OK)
             {
@@ -699,13 +703,17 @@ namespace evleVex
                     command = "406";
                     parameters = "\\\"roomNumber\\\":\\\"" + EscapeParam(_RoomNumber) + "\\\"";
                     Dictionary<string, string> jsonData = GetJsonData(command, parameters);
-                    foreach (Dictionary<String, String> res in JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jsonData["data"]))
+                    // A numeric "data" (an error code) or none lists no reservation to check out.
+                    if (jsonData.ContainsKey("data") && !Int32.TryParse(jsonData["data"], out _))
                     {
-                        Setting.Log("Reservation: " + res["reservationId"]);
-                        command = "407";
-                        parameters = "\\\"reservationId\\\":\\\"" + EscapeParam(res["reservationId"]) + "\\\"";
-                        jsonData = GetJsonData(command, parameters);
-                        Setting.Log("Checkout reservation (" + res["reservationId"] + "): " + jsonData);
+                        foreach (Dictionary<String, String> res in JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jsonData["data"]))
+                        {
+                            Setting.Log("Reservation: " + res["reservationId"]);
+                            command = "407";
+                            parameters = "\\\"reservationId\\\":\\\"" + EscapeParam(res["reservationId"]) + "\\\"";
+                            jsonData = GetJsonData(command, parameters);
+                            Setting.Log("Checkout reservation (" + res["reservationId"] + "): " + jsonData);
+                        }
                     }
                 }
 
@@ -756,8 +764,8 @@ namespace evleVex
         }
 
         /// <summary>
-        /// Sends one request, waits 500 ms, then reads only the bytes already buffered. A reply
-        /// that arrives later is left for the next call.
+        /// Sends one request, waits 500 ms, then reads the bytes buffered and on until the whole
+        /// reply is in; each receive waits up to the socket's 10-second timeout.
         /// </summary>
         private Dictionary<string, string> GetJsonData(string _command, string _parameters)
         {
@@ -777,7 +785,7 @@ namespace evleVex
 
                 Thread.Sleep(500);
 
-                while (_Socket.Available > 0)
+                while (_Socket.Available > 0 || bytesReceived.Count < ReplyLength(bytesReceived))
                 {
                     byte[] bytebuffer = new byte[1];
                     if (_Socket.Receive(bytebuffer, 1, SocketFlags.None).Equals(1))
@@ -798,6 +806,22 @@ namespace evleVex
                 throw new System.Exception(se.Message);
             }
 
+        }
+
+        /// <summary>
+        /// The bytes that the reply needs so far, read as EncodeToJson reads it: a leading byte or
+        /// keep-alive block, then the 9-byte header whose last 4 bytes give the payload length.
+        /// </summary>
+        private static int ReplyLength(List<byte> data)
+        {
+            if (data.Count < 4)
+                return 4;
+            int remove = data[0] > 0 ? 1 : 0;
+            if (data[0] == 0 && data[1] == 0 && data[2] == 0 && data[3] == 2)
+                remove = 5;
+            if (data.Count < remove + 9)
+                return remove + 9;
+            return remove + 9 + (data[remove + 5] << 24 | data[remove + 6] << 16 | data[remove + 7] << 8 | data[remove + 8]);
         }
 
         /// <summary>

@@ -556,14 +556,15 @@ namespace evleVex
                         ReservationUpdate();
                         break;
                 }
-                // The connection is closed only on the normal path. When an exception is rethrown,
-                // the client stays open until the next OpenConection replaces it.
                 CloseConnection();
             }
             catch (Exception ex)
             {
 
                 System.Console.WriteLine("Exception: {0}", ex);
+                // The client is closed before the rethrow as well, so a failed run leaves no
+                // connection open.
+                _TcpClient?.Close();
                 // The exception is rethrown with only its message, so the type and stack trace are
                 // lost to the caller.
                 throw (new Exception(ex.Message));
@@ -866,6 +867,7 @@ namespace evleVex
                 }
             }
             _KeyMessageForm.Close();
+            _frmMsg.Dispose();
 
             // Done is set only when the last read finished without an error code.
             _ReadKeysDone = _ErrorCode == "";
@@ -945,6 +947,7 @@ namespace evleVex
                 }
             }
             _KeyMessageForm.Close();
+            _frmMsg.Dispose();
             //Declar done
             _ReadKeysDone = _ErrorCode == "";
 
@@ -1034,6 +1037,7 @@ namespace evleVex
             }
 
             _KeyMessageForm.Close();
+            _frmMsg.Dispose();
             _ReadKeysDone = _ErrorCode == "";
 
             if (_ErrorCode != "")
@@ -1207,9 +1211,8 @@ namespace evleVex
         {
             try
             {
-                // ASCII encoding turns every non-ASCII character, such as accented guest names,
-                // into '?'.
-                Byte[] data = System.Text.Encoding.ASCII.GetBytes(_pstrData);
+                // UTF-8 keeps non-ASCII characters, such as accented guest names.
+                Byte[] data = System.Text.Encoding.UTF8.GetBytes(_pstrData);
                 this._NwStream.Write(data, 0, data.Length);
             }
             catch (Exception ex)
@@ -1229,10 +1232,17 @@ namespace evleVex
             try
             {
                 Byte[] data = new Byte[(this._TcpClient.ReceiveBufferSize)];
-                // A single Read call is made. A reply longer than ReceiveBufferSize, or one split
-                // across TCP segments, arrives truncated, and JObject.Parse then throws.
-                int bytes = _NwStream.Read(data, 0, (int)this._TcpClient.ReceiveBufferSize);
-                IncomingString = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
+                List<byte> received = new List<byte>();
+                int bytes;
+                // Reads until the bytes make one whole JSON text, or the server closes: a reply
+                // may be longer than ReceiveBufferSize or split across TCP segments.
+                do
+                {
+                    bytes = _NwStream.Read(data, 0, (int)this._TcpClient.ReceiveBufferSize);
+                    received.AddRange(data.Take(bytes));
+                    IncomingString = System.Text.Encoding.UTF8.GetString(received.ToArray());
+                }
+                while (bytes > 0 && !IsWholeJson(IncomingString));
             }
             catch (Exception ex)
             {
@@ -1241,6 +1251,22 @@ namespace evleVex
                 throw (new Exception(ex.Message));
             }
             return IncomingString;
+        }
+
+        /*
+         Is_Whole_Json
+        */
+        private static bool IsWholeJson(string _pstrData)
+        {
+            try
+            {
+                JToken.Parse(_pstrData);
+                return true;
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+                return false;
+            }
         }
 
         /*

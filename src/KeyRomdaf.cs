@@ -104,10 +104,9 @@ namespace evleVex
                 int intValue;
 
                 Setting.Log("WriteData() - GuestCard");
-                // The arguments go in by position, so LLock fills the CardNo parameter and CardNo
-                // fills dai. buffCard from ReadData is passed as CardHexStr, which is why the read
-                // must come first.
-                intValue = KeyRomdaf.GuestCard(flagUSB, this._CompanyId, LLock, CardNo, dai, pdoors, BTime, ETime, LockNo, buffCard);
+                // buffCard from ReadData is passed as CardHexStr, which is why the read must come
+                // first.
+                intValue = KeyRomdaf.GuestCard(flagUSB, this._CompanyId, CardNo, dai, LLock, pdoors, BTime, ETime, LockNo, buffCard);
 
                 if (intValue != 0)
                 {

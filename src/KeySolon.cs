@@ -268,12 +268,16 @@ namespace evleVex
         /// </summary>
         private void ParseResponseMessage()
         {
+            // SendReciveData failed: its error stays, and no reply is parsed.
+            if (ErrorMessage != "")
+            {
+                return;
+            }
             if (ResponseMessage == "")
             {
                 ErrorMessage = "Empty ResponseMessage";
                 return;
             }
-            // A reply split over several TCP reads arrives here cut short and fails the ETX check.
             string[] ResponseArray = ResponseMessage.Split('|');
             if (ResponseArray[0] != "STX")
             {
@@ -352,7 +356,7 @@ namespace evleVex
         }
         /// <summary>
         /// Each of these helpers opens a connection, but SendReciveData opens its own client as
-        /// well. The first client is the one closed, when the _TcpClient reference is replaced.
+        /// well. SendReciveData closes the first client before it replaces the reference.
         /// </summary>
         private void ReadCard()
         {
@@ -487,13 +491,15 @@ namespace evleVex
             }
         }
         /// <summary>
-        /// Opens a new connection for each call and reads once with the default buffer size and no
-        /// timeout. Socket errors are stored in ErrorMessage and not thrown.
+        /// Opens a new connection for each call and reads, with no timeout, until the reply ends
+        /// with ETX or the server closes. Socket errors are stored in ErrorMessage and not thrown.
         /// </summary>
         private void SendReciveData()
         {
+            ResponseMessage = "";
             try
             {
+                _TcpClient?.Close();
                 _TcpClient = new TcpClient(ServerIP, ServerPort);
                 _NwStream = _TcpClient.GetStream();
                 // The auth code is masked in the log, but only when it is not empty.
@@ -501,10 +507,14 @@ namespace evleVex
                 byte[] bytesToSend = ASCIIEncoding.ASCII.GetBytes(SendMessage);
                 _NwStream.Write(bytesToSend, 0, bytesToSend.Length);
                 byte[] bytesToRead = new byte[_TcpClient.ReceiveBufferSize];
-                int bytesRead = _NwStream.Read(bytesToRead, 0, _TcpClient.ReceiveBufferSize);
-                ResponseMessage = Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
+                int bytesRead;
+                do
+                {
+                    bytesRead = _NwStream.Read(bytesToRead, 0, _TcpClient.ReceiveBufferSize);
+                    ResponseMessage += Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
+                }
+                while (bytesRead > 0 && !ResponseMessage.EndsWith("ETX"));
                 Setting.Log("Response:" + ResponseMessage);
-                _TcpClient.Close();
             }
             catch (SocketException err)
             {
@@ -513,6 +523,10 @@ namespace evleVex
             catch (Exception err)
             {
                 ErrorMessage = err.Message;
+            }
+            finally
+            {
+                _TcpClient?.Close();
             }
         }
     }

@@ -75,6 +75,7 @@ namespace evleVex
                 ErrorMessage = "The send message is empty!";
                 return;
             }
+            TcpClient tcpClient = null;
             try
             {
                 ErrorMessage = "";
@@ -87,7 +88,7 @@ namespace evleVex
 
                 Setting.Log("Server : " + this.ServerIP + ":" + this.PortNo);
                 Setting.Log("Timeout : " + (this.SetTimeout ? this.SendTimeout + ", " + this.ReceiveTimeout : "No"));
-                TcpClient tcpClient = new TcpClient(this.ServerIP, this.PortNo);
+                tcpClient = new TcpClient(this.ServerIP, this.PortNo);
                 if (SetTimeout)
                 {
                     tcpClient.SendTimeout = this.SendTimeout;
@@ -115,12 +116,15 @@ namespace evleVex
                     }
                 }
                 Setting.Log("Received : " + ReceiveMessage);
-                tcpClient.Close();
             }
             catch (Exception err)
             {
                 ErrorMessage = err.Message;
                 Setting.Log("Error : " + ErrorMessage);
+            }
+            finally
+            {
+                tcpClient?.Close();
             }
         }
 

@@ -41,9 +41,6 @@ namespace LockServer
         public static void Serve(string[] args)
         {
             var state = new State();
-            // Mono compiles the JSON code on first use, which takes longer than the 500 ms that
-            // KeyCalirom waits for an answer: a first look-up (the rooms of no room) runs here.
-            Console.WriteLine("406 for no room: " + Answer(state, "406", Parse("{\"roomNumber\":\"\"}")));
             Net.Listen(int.Parse(args[1]), stream => ServeConnection(stream, state));
         }
 

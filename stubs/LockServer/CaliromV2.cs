@@ -1,8 +1,8 @@
 // Stand-in for the Calirom V2 lock server and its card encoder, as KeyCaliromV2 (src/KeyCaliromV2.cs)
 // talks to them over TCP:
 //   mono LockServer.exe CaliromV2 <port> [card number ...]
-// Each request is one JSON object {"version","token","command","payload"}; each answer one JSON
-// object {"command","payload"}, errors as payload "error-code"/"error-message". The card numbers
+// Each request is one UTF-8 JSON object {"version","token","command","payload"}; each answer one
+// JSON object {"command","payload"}, errors as payload "error-code"/"error-message". The card numbers
 // are the cards put on the encoder, one per read (204) in the order given; with none left a read
 // waits the request's timeout and fails. Room and facility reservations are kept in memory.
 using System;
@@ -43,7 +43,7 @@ namespace LockServer
 
         private static void ServeConnection(NetworkStream stream, State state)
         {
-            var reader = new JsonTextReader(new StreamReader(stream, Encoding.ASCII)) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None };
+            var reader = new JsonTextReader(new StreamReader(stream, Encoding.UTF8)) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None };
             while (reader.Read())
             {
                 JObject request = JObject.Load(reader);
@@ -58,7 +58,7 @@ namespace LockServer
                         answer = Answer(state, command, payload);
                 string reply = new JObject { ["command"] = request["command"], ["payload"] = answer }.ToString(Formatting.None);
                 Console.WriteLine("CaliromV2 -> " + reply);
-                byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                byte[] bytes = Encoding.UTF8.GetBytes(reply);
                 stream.Write(bytes, 0, bytes.Length);
             }
         }
@@ -105,7 +105,7 @@ namespace LockServer
                     booking.DateEnd = (string)reservation["date-end"];
                     if (room["cards"] != null)
                         SetCards(state, booking, room["cards"], true);
-                    Log("room reservation", booking, reservation["client"]);
+                    Log("room reservation", booking, payload["client"]);
                     return new JObject { ["reservation-id"] = booking.Id };
                 case "202": // cards added to a room reservation
                     if (!state.Rooms.TryGetValue((string)payload["pms-id"], out booking))

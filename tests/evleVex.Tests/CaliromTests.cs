@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -31,8 +33,8 @@ namespace evleVex.Tests
         {
             var rooms = new[]
             {
-                new { ID = "P1", RoomNo = "101", EndDate = "2030-06-05 12:00", PMS_firstName = "Ion", PMS_lastName = "Popescu", NumberOfCards = 1 },
-                new { ID = "P2", RoomNo = "102", EndDate = "2030-06-05 12:00", PMS_firstName = "Ion", PMS_lastName = "Popescu", NumberOfCards = 1 },
+                new { ID = "P1", RoomNo = "101", EndDate = "2030-06-05 12:00", PMS_firstName = "Ștefan", PMS_lastName = "Mărculescu", NumberOfCards = 1 },
+                new { ID = "P2", RoomNo = "102", EndDate = "2030-06-05 12:00", PMS_firstName = "Ștefan", PMS_lastName = "Mărculescu", NumberOfCards = 1 },
             };
             return new Dictionary<string, string> { { "Action", "writeKey" }, { "Token", "t1" }, { "RoomsNumber", JsonConvert.SerializeObject(rooms) } };
         }
@@ -47,11 +49,16 @@ namespace evleVex.Tests
         {
             var pref = CaliromV2Preference("1001", "1002", "1001");
             var form = Harness.Start(pref);
+            // The lock-server stand-in runs in this process and logs the guest name it received.
+            var serverLog = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(serverLog);
             try
             {
                 JObject written = Post(pref, WriteKeyForTwoRooms());
                 Assert.Equal("success", (string)written["status"]);
                 Assert.Equal("P1:1:1001 P2:2:1002", RoomsData(written));
+                Assert.Contains("client Ștefan Mărculescu", serverLog.ToString());
 
                 JObject read = Post(pref, new Dictionary<string, string> { { "Action", "getCardReservation" }, { "Token", "t1" } });
                 Assert.Equal("success", (string)read["status"]);
@@ -62,6 +69,7 @@ namespace evleVex.Tests
             }
             finally
             {
+                Console.SetOut(console);
                 Harness.Stop(form);
             }
         }
@@ -70,6 +78,8 @@ namespace evleVex.Tests
         public void CaliromV2_CardReadTwiceInOneWriteWaitsForAnother()
         {
             var pref = CaliromV2Preference("1001", "1001", "1002");
+            // The server's answers arrive in pieces, as over a slow network.
+            pref.PostKeyPort = Harness.SlowLink(int.Parse(pref.PostKeyPort), 16, 10).ToString();
             var form = Harness.Start(pref);
             try
             {
@@ -91,7 +101,8 @@ namespace evleVex.Tests
             pref.KeyCommunicationSocket = true;
             pref.KeyCommunicationSerial = false;
             pref.PostKeyIp = "127.0.0.1";
-            pref.PostKeyPort = Harness.StartLockServer("Calirom").ToString();
+            // Each answer comes later than the half second that the program first waits.
+            pref.PostKeyPort = Harness.SlowLink(Harness.StartLockServer("Calirom"), 65536, 700).ToString();
             var form = Harness.Start(pref);
             try
             {

@@ -68,6 +68,9 @@ namespace evleVex.Tests
             string[] card = File.ReadAllLines(CardPath("romdaf"));
             Assert.StartsWith("Card=551501", card[0]);
             Assert.Contains("dlsCoID=16711830", card);
+            Assert.Contains("CardNo=0", card);
+            Assert.Contains("dai=1", card);
+            Assert.Contains("LLock=1", card);
             Assert.Contains("BTime=2612131400", card);
             Assert.Contains("ETime=2612151230", card);
             Assert.Contains("LockNo=01020399", card);

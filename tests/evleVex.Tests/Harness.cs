@@ -86,6 +86,50 @@ namespace evleVex.Tests
             return port;
         }
 
+        /// <summary>
+        /// A slow link to the server on the port, for the program to connect to instead: what the
+        /// server sends reaches the program in pieces of at most pieceSize bytes, each after delay
+        /// milliseconds. Returns the link's port.
+        /// </summary>
+        public static int SlowLink(int serverPort, int pieceSize, int delay)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient program = listener.AcceptTcpClient();
+                    TcpClient server = new TcpClient("127.0.0.1", serverPort);
+                    Pass(program, server, 65536, 0);
+                    Pass(server, program, pieceSize, delay);
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        private static void Pass(TcpClient from, TcpClient to, int pieceSize, int delay)
+        {
+            new Thread(() =>
+            {
+                byte[] buffer = new byte[pieceSize];
+                int count;
+                try
+                {
+                    while ((count = from.GetStream().Read(buffer, 0, pieceSize)) > 0)
+                    {
+                        Thread.Sleep(delay);
+                        to.GetStream().Write(buffer, 0, count);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                from.Close();
+                to.Close();
+            }) { IsBackground = true }.Start();
+        }
+
         public static string Get(string path)
         {
             using (var client = new WebClient())

@@ -83,7 +83,7 @@ namespace evleVex.Tests
         }
 
         [Fact]
-        public void Solon_WritesCard_ReadsItsDetails()
+        public void Solon_WritesCard_ReadsItsDetails_DeletesReservation()
         {
             var pref = SolonPreference("1234");
             var form = Harness.Start(pref);
@@ -93,6 +93,9 @@ namespace evleVex.Tests
                     "{\"Action\":\"writeCard\",\"GuestID\":\"G1\",\"FirstName\":\"Ion\",\"LastName\":\"Pop\",\"ReservationId\":\"R1\",\"RoomCode\":\"101\",\"StartDate\":\"2025-06-01\",\"EndDate\":\"2025-06-05\"}"));
                 Assert.Equal("{\"status\":\"success\",\"card_detail\":\"301 - Guest access card;G1;Ion Pop;R1;101;2025-06-01;2025-06-05\"}",
                     Harness.Post(pref.PostKeyLink, pref.PostKeyMessage, "{\"Action\":\"readCard\"}"));
+                Assert.Equal("{\"status\":\"error\",\"message\":\"The supplied RESERVATION_PMS_ID was not found\"}",
+                    Harness.Post(pref.PostKeyLink, pref.PostKeyMessage, "{\"Action\":\"deleteReservation\",\"ReservationId\":\"R2\"}"));
+                Assert.Equal("{\"status\":\"success\"}", Harness.Post(pref.PostKeyLink, pref.PostKeyMessage, "{\"Action\":\"deleteReservation\",\"ReservationId\":\"R1\"}"));
             }
             finally
             {
