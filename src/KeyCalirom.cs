@@ -224,8 +224,8 @@ namespace evleVex
                 _ReservationId = _KeyPostJson.ContainsKey("ReservationId") && _KeyPostJson["ReservationId"] != "" ? _KeyPostJson["ReservationId"] : "0";
 
                 // "RoomsNumber" holds a JSON array nested as a string, giving one RoomData per
-                // card. Without it, a single room is built from Room and ReservationId, without
-                // dates or card.
+                // card. Without it, a single room is built from Room, ReservationId and the dates
+                // above, without card.
                 if (_KeyPostJson.ContainsKey("RoomsNumber"))
                 {
                     Setting.Log(_KeyPostJson["RoomsNumber"]);
@@ -237,6 +237,8 @@ namespace evleVex
                     _Rooms[0] = new RoomData();
                     _Rooms[0].RoomNo = _RoomNumber;
                     _Rooms[0].ReservationId = _ReservationId;
+                    _Rooms[0].StartDate = _StartDate;
+                    _Rooms[0].EndDate = _EndDate;
                 }
 
                 // Number of cards ReadCardNumber waits for before the dialog closes with OK.

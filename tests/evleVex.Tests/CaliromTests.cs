@@ -104,6 +104,10 @@ namespace evleVex.Tests
             // Each answer comes later than the half second that the program first waits.
             pref.PostKeyPort = Harness.SlowLink(Harness.StartLockServer("Calirom"), 65536, 700).ToString();
             var form = Harness.Start(pref);
+            // The lock-server stand-in runs in this process and logs the reservation it saved.
+            var serverLog = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(serverLog);
             try
             {
                 // The serial reader is not needed for an update; it counts as configured without
@@ -118,9 +122,11 @@ namespace evleVex.Tests
                 Assert.Equal("success", (string)answer["status"]);
                 Assert.Equal("1", (string)answer["reservationID"]);
                 Assert.Equal("1", (string)answer["ClientId"]);
+                Assert.Contains("room 12, 2030-06-01 14:00:00 - 2030-06-05 12:00:00", serverLog.ToString());
             }
             finally
             {
+                Console.SetOut(console);
                 Harness.Stop(form);
             }
         }
