@@ -84,9 +84,8 @@ namespace evleVex
         {
             try
             {
-                // OpenWrite does not truncate, so if the new content is shorter than the old file,
-                // trailing bytes of the old content stay behind.
-                using (System.IO.FileStream fileStream = System.IO.File.OpenWrite(Application.UserAppDataPath + "\\Preference.conf"))
+                // Create truncates, so no byte of a longer old content stays behind.
+                using (System.IO.FileStream fileStream = System.IO.File.Create(Application.UserAppDataPath + "\\Preference.conf"))
                 {
                     Setting.Preference.SaveToStream(fileStream);
                 }
@@ -217,6 +216,7 @@ namespace evleVex
 
                 SaveSettings();
             }
+            mPreferencesDialog.Dispose();
             mPreferencesDialog = null;
 		}
 
@@ -386,6 +386,8 @@ namespace evleVex
             }
             else
             {
+                // The key encoder and DUDE started above are released, so a later Start opens them anew.
+                StopService();
                 MessageBox.Show($"Portul setat ({Setting.Preference.Port}) este utilizat!", "evvarexBooking", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

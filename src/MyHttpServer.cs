@@ -54,11 +54,12 @@ namespace evleVex{
                     string[] array2 = array[1].Split(new char[1]
                     {
                     ','
-                    }, StringSplitOptions.RemoveEmptyEntries);
+                    }, StringSplitOptions.None);
                     foreach (string text in array2)
                     {
                         string text2 = Uri.UnescapeDataString(text.Replace('+', ' '));
-                        dictionary.Add(key, text2);
+                        // The parts of a value with commas are joined again, so "Total,10" stays whole.
+                        dictionary[key] = dictionary.ContainsKey(key) ? dictionary[key] + "," + text2 : text2;
                     }
                 }
             }
@@ -127,10 +128,15 @@ namespace evleVex{
                     {
                         SerialKeyPort.Close();
                     }
-                    OpenSerialKeyPort();
+                    string openSerialKeyPortResult = OpenSerialKeyPort();
+                    if (openSerialKeyPortResult != "")
+                    {
+                        throw new Exception(openSerialKeyPortResult);
+                    }
                 }
                 catch (Exception ex)
                 {
+                    Setting.Log("ListenSerial: " + ex.Message);
                     if (SerialKeyPort.IsOpen)
                     {
                         SerialKeyPort.Close();
@@ -176,9 +182,13 @@ namespace evleVex{
                     SerialKeyPort.Parity = Setting.Preference.KeyParity;
                     SerialKeyPort.StopBits = Setting.Preference.KeyStopBits;
                     SerialKeyPort.Handshake = Setting.Preference.KeyHandshake;
+                    // Latin-1, as on the socket, so the separator 179 goes out as one byte.
+                    SerialKeyPort.Encoding = Encoding.GetEncoding("iso-8859-1");
+                    SerialKeyPort.ReadTimeout = 10000;
 
                     if (Setting.Preference.KeyPortListen)
                     {
+                        SerialKeyPort.DataReceived -= KeySerialPort_DataReceived;
                         SerialKeyPort.DataReceived += KeySerialPort_DataReceived;
                     }
                     SerialKeyPort.Open();
@@ -308,7 +318,7 @@ namespace evleVex{
                                         if (ticketStatus == "0")
                                         {
                                             data2 += ",\"ErrorNumber\":\"" + errorNumber + "\"";
-                                            data2 += ",\"ErrorMessage\":\"" + errorMessage + "\"";
+                                            data2 += ",\"ErrorMessage\":" + JsonConvert.ToString(errorMessage);
                                         }
                                         p.writeSuccess("text/html", data2);
                                     }
@@ -390,19 +400,22 @@ namespace evleVex{
                 {
                     if (dictionary.ContainsKey(Setting.Preference.PrintPostText) && dictionary.ContainsKey(Setting.Preference.PrintPost))
                     {
+                        string tempFile = Path.GetTempPath() + "evvarex_" + string.Format("{0}.txt", DateTime.Now.Ticks);
                         try
                         {
-                            string tempFile = Path.GetTempPath() + "evvarex_" + string.Format("{0}.txt", DateTime.Now.Ticks);
                             File.WriteAllText(tempFile, formatHexValues(dictionary[Setting.Preference.PrintPostText]));
                             
                             IPrinter printer = new Printer();
                             printer.PrintRawFile(dictionary[Setting.Preference.PrintPost], tempFile, false);
-                            File.Delete(tempFile);
                             p.writeSuccess();
                         }
                         catch (Exception e)
                         {
                             throw new Exception(e.Message);
+                        }
+                        finally
+                        {
+                            File.Delete(tempFile);
                         }
                     }
                     else
@@ -448,6 +461,7 @@ namespace evleVex{
                                     {
                                         IPEndPoint remoteEP = new IPEndPoint(IPAddress.Parse(Setting.Preference.PostKeyIp), int.Parse(Setting.Preference.PostKeyPort));
                                         Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                                        server.ReceiveTimeout = 10000;
                                         try
                                         {
                                             server.Connect(remoteEP);
@@ -732,7 +746,7 @@ namespace evleVex{
                                     }
                                     Setting.KeyCalirom.CloseTcp();
                                 }
-                                catch (SocketException e)
+                                catch (Exception e)
                                 {
                                     Setting.KeyCalirom.CloseTcp();
                                     throw new Exception(e.Message);

@@ -45,7 +45,7 @@ namespace evleVex
         }
         /// <summary>
         /// Reuses the form when one exists and is hidden; otherwise a new one is created and shown
-        /// modally.
+        /// modally, on top. Once closed it stays hidden until the next call.
         /// </summary>
         public static void ShowKeyMessageForm(string _message)
         {
@@ -54,9 +54,8 @@ namespace evleVex
             else
             {
                 KeyMessageForm = new KeyMessage("ShowDialog");
-                KeyMessageForm.ShowDialog();
                 KeyMessageForm.TopMost = true;
-                KeyMessageForm.Visible = true;
+                KeyMessageForm.ShowDialog();
             }
         }
     }

@@ -223,13 +223,13 @@ namespace evleVex
         {
             try
             {
-                // The flags are reset only when closing returned 0; a failed close still releases
-                // the server, yet leaves both flags set.
+                // The device flag is reset only when closing returned 0; the server is released
+                // either way, so it no longer counts as started.
                 if (StopCOMServer() == 0)
                 {
                     isDeviceConnected = false;
-                    isComServerStarted = false;
                 }
+                isComServerStarted = false;
             }
             catch (Exception ex)
             {
@@ -254,7 +254,8 @@ namespace evleVex
             // closing fails the method stops and the old connection stays as it was.
             if (server.connected_ToDevice)
             {
-                if (server.close_Connection() != 0)
+                errorCode = server.close_Connection();
+                if (errorCode != 0)
                 {
                     SetError();
                     return;

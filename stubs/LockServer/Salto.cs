@@ -39,7 +39,7 @@ namespace LockServer
                 string frame = Net.ReadUntil(input, "\r");
                 if (frame == null)
                     return;
-                // The separator is the byte after STX (179, or '?' where the sender's encoding is ASCII).
+                // The separator is the byte after STX (179).
                 int start = frame.IndexOf('\x02');
                 char separator = frame[start + 1];
                 string body = frame.Substring(start + 2, frame.LastIndexOf('\x03') - start - 2).TrimEnd(separator);

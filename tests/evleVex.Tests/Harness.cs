@@ -146,12 +146,18 @@ namespace evleVex.Tests
                     body.Append('&');
                 body.Append(nameValues[i]).Append('=').Append(Uri.EscapeDataString(nameValues[i + 1]));
             }
+            return PostBody(link, body.ToString());
+        }
+
+        /// <summary>POSTs the body as it is, as a plain form post (curl -d) does, and returns the answer's body.</summary>
+        public static string PostBody(string link, string body)
+        {
             using (var client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 try
                 {
-                    return client.UploadString(Url(link), body.ToString());
+                    return client.UploadString(Url(link), body);
                 }
                 catch (WebException e) when (e.Response != null)
                 {

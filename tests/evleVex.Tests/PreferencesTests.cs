@@ -39,12 +39,16 @@ namespace evleVex.Tests
         [Fact]
         public void SetariOkSavesAndStartUsesThem()
         {
-            var form = Harness.Start(Harness.NewPreference());
+            var preference = Harness.NewPreference();
+            preference.LogFilePath = Path.Combine(Path.GetTempPath(), new string('x', 200) + ".log");
+            var form = Harness.Start(preference);
             form.StopService();
             int port = Harness.FreePort();
             Setari(form, dialog =>
             {
                 ((NumericUpDown)dialog.Controls.Find("Port", true)[0]).Value = port;
+                // The long log path is cleared, so the file saved now is shorter than before.
+                dialog.Controls.Find("LogFilePath", true)[0].Text = "";
                 ((ComboBox)dialog.Controls.Find("KeyType", true)[0]).SelectedItem = Constants.KEY_TYPE_VISIOLINE;
                 ((ComboBox)dialog.Controls.Find("TicketType", true)[0]).SelectedItem = Constants.TICKET_TYPE_FILE;
                 // Calirom needs both: each box is ticked as a click does.
@@ -58,6 +62,11 @@ namespace evleVex.Tests
                 Assert.Equal(Constants.KEY_TYPE_VISIOLINE, p.KeyType);
                 Assert.Equal(Constants.TICKET_TYPE_FILE, p.TicketType);
                 Assert.True(p.KeyCommunicationSocket && p.KeyCommunicationSerial);
+            }
+            using (var written = new MemoryStream())
+            {
+                saved.SaveToStream(written);
+                Assert.Equal(written.Length, new FileInfo(Harness.ConfPath).Length);
             }
             form.StartService();
             Harness.WaitForPort(port);

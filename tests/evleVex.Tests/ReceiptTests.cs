@@ -18,6 +18,9 @@ namespace evleVex.Tests
             {
                 Assert.Equal("{\"status\":\"success\"}", Harness.Post(pref.TicketLink, pref.TicketPost, "Bon 1||Total 10"));
                 Assert.Equal("Bon 1\r\nTotal 10" + Environment.NewLine, File.ReadAllText(pref.TicketFilePath));
+                // Commas left as they are, as curl -d sends them.
+                Assert.Equal("{\"status\":\"success\"}", Harness.PostBody(pref.TicketLink, pref.TicketPost + "=Apa 2,50 lei||Total 2,50 lei"));
+                Assert.Equal("Apa 2,50 lei\r\nTotal 2,50 lei" + Environment.NewLine, File.ReadAllText(pref.TicketFilePath));
             }
             finally
             {
