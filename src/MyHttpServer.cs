@@ -845,11 +845,13 @@ namespace evleVex{
                                     break;
                                 }
                                 
+                                Setting.KeyAdel.CloseSocket();
                                 Setting.KeyAdel = null;
                                 p.writeSuccess();
                             }
                             catch (Exception e)
                             {
+                                Setting.KeyAdel?.CloseSocket();
                                 Setting.KeyAdel = null;
                                 throw new Exception(e.Message);
                             }
