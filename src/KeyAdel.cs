@@ -201,13 +201,13 @@ namespace evleVex
         /// <summary>
         /// Data encoding. Use ISO-8859-1 encoding to convert to byte. Then add 2 and 3 for STX and ETX.
         /// </summary>
-        /// <param name="json">json string</param>
+        /// <param name="command">command string</param>
         /// <returns>byte data</returns>
-        private byte[] EncodeToByte(string json)
+        private byte[] EncodeToByte(string command)
         {
             // ISO-8859-1 maps each char to one byte; chars outside it become '?' instead of
             // failing.
-            Byte[] Temp_Byte = Encoding.GetEncoding("iso-8859-1").GetBytes(json);
+            Byte[] Temp_Byte = Encoding.GetEncoding("iso-8859-1").GetBytes(command);
             // Frame is STX, payload, ETX, so the array is two bytes longer than the payload, e.g.
             // 5 payload bytes give 7.
             Byte[] Byte_Data = new byte[Temp_Byte.Length + 2];
@@ -263,14 +263,14 @@ namespace evleVex
         public void WriteKey()
         {
             // IKIPI|R012201|D201710031245|O201710082353|M01|Z1
-            string Json = _SourceAddress + _TargetAddress + "I";
-            Json += "|R" + FieldValue(this.RoomNumber);
-            Json += "|D" + FieldValue(this.StartDate);
-            Json += "|O" + FieldValue(this.EndDate);
+            string Command = _SourceAddress + _TargetAddress + "I";
+            Command += "|R" + FieldValue(this.RoomNumber);
+            Command += "|D" + FieldValue(this.StartDate);
+            Command += "|O" + FieldValue(this.EndDate);
             // M01 and Z1 are sent unchanged with every command.
-            Json += "|M01";
-            Json += "|Z1";
-            SendData(Json);
+            Command += "|M01";
+            Command += "|Z1";
+            SendData(Command);
         }
 
         /// <summary>
@@ -279,11 +279,11 @@ namespace evleVex
         public void ReadKey()
         {
             // IKIPB|R012201|M01|Z1
-            string Json = _SourceAddress + _TargetAddress + "B";
-            Json += "|R" + FieldValue(this.RoomNumber);
-            Json += "|M01";
-            Json += "|Z1";
-            SendData(Json);
+            string Command = _SourceAddress + _TargetAddress + "B";
+            Command += "|R" + FieldValue(this.RoomNumber);
+            Command += "|M01";
+            Command += "|Z1";
+            SendData(Command);
         }
 
         /// <summary>
@@ -292,10 +292,10 @@ namespace evleVex
         public void EraseKey()
         {
             // IKIPE|M01|Z1
-            string Json = _SourceAddress + _TargetAddress + "E";
-            Json += "|M01";
-            Json += "|Z1";
-            SendData(Json);
+            string Command = _SourceAddress + _TargetAddress + "E";
+            Command += "|M01";
+            Command += "|Z1";
+            SendData(Command);
         }
     }
 }

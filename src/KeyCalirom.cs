@@ -515,23 +515,23 @@ namespace evleVex
         /// </summary>
         private byte[] EncodeToByte(string json)
         {
-            byte[] encoding = Encoding.GetEncoding("iso-8859-1").GetBytes(json);
+            byte[] payload = Encoding.GetEncoding("iso-8859-1").GetBytes(json);
 
             byte[] lengthEncode;
-            byte[] headLength = BitConverter.GetBytes(encoding.Length + 5);
+            byte[] headLength = BitConverter.GetBytes(payload.Length + 5);
 
             Array.Reverse(headLength);
 
             byte messagePayloadID = 16;
-            byte[] jsonLength = BitConverter.GetBytes(encoding.Length);
+            byte[] jsonLength = BitConverter.GetBytes(payload.Length);
 
             Array.Reverse(jsonLength);
 
-            lengthEncode = new byte[encoding.Length + 9];
+            lengthEncode = new byte[payload.Length + 9];
             Array.Copy(headLength, 0, lengthEncode, 0, headLength.Length);
             lengthEncode[headLength.Length] = messagePayloadID;
             Array.Copy(jsonLength, 0, lengthEncode, headLength.Length + 1, jsonLength.Length);
-            Array.Copy(encoding, 0, lengthEncode, headLength.Length + jsonLength.Length + 1, encoding.Length);
+            Array.Copy(payload, 0, lengthEncode, headLength.Length + jsonLength.Length + 1, payload.Length);
 
             return lengthEncode;
         }
@@ -729,11 +729,11 @@ namespace evleVex
                 parameters += ",\\\"details\\\":\\\"\\\"";
                 parameters += ",\\\"roomNumbers\\\":\\\"" + EscapeParam(_RoomNumber) + "\\\"";
                 Setting.Log("Set Reservation: " + parameters);
-                Dictionary<string, string> jsonData2 = GetJsonData(command, parameters);
+                Dictionary<string, string> jsonReservation = GetJsonData(command, parameters);
                 Int32 jsonDataCheck;
-                if (jsonData2.ContainsKey("data") && !Int32.TryParse(jsonData2["data"], out jsonDataCheck))
+                if (jsonReservation.ContainsKey("data") && !Int32.TryParse(jsonReservation["data"], out jsonDataCheck))
                 {
-                    Dictionary<string, string> dataRes = JsonConvert.DeserializeObject<Dictionary<string, string>>(jsonData2["data"]);
+                    Dictionary<string, string> dataRes = JsonConvert.DeserializeObject<Dictionary<string, string>>(jsonReservation["data"]);
                     if (dataRes["error"] == "0")
                     {
                         // Goes through the property, so later SetKey uses the new id.
@@ -746,7 +746,7 @@ namespace evleVex
                 }
                 else
                 {
-                    throw new System.Exception("Eroare la scrierea rezervarii ( " + jsonData2["data"] + " )!");
+                    throw new System.Exception("Eroare la scrierea rezervarii ( " + jsonReservation["data"] + " )!");
                 }
 
             }

@@ -77,20 +77,20 @@ namespace evleVex
         public void ReadCardNumber()
         {
             string str = "";
-            byte[] FirmwareVesion = new byte[100];
+            byte[] CardNo = new byte[100];
             int iResult;
             int i = 0;
 
             Setting.Log("ReadData() - GetCardNo");
-            iResult = GetCardNo(FirmwareVesion);
+            iResult = GetCardNo(CardNo);
 
             if (iResult == 0)
             {
                 // The loop stops at the first zero byte. The length check uses <=, so a buffer
                 // with no zero byte reads past its end and throws IndexOutOfRangeException.
-                while (i <= FirmwareVesion.Length && FirmwareVesion[i] != 0)
+                while (i <= CardNo.Length && CardNo[i] != 0)
                 {
-                    str = str + Convert.ToChar(FirmwareVesion[i]).ToString();
+                    str = str + Convert.ToChar(CardNo[i]).ToString();
                     i++;
                 }
                 this.CardNumber = str;
@@ -108,9 +108,9 @@ namespace evleVex
         public void WriteData()
         {
             int result = 1;
-            byte[] SLoss = System.Text.Encoding.ASCII.GetBytes("");
-            byte[] CoID = System.Text.Encoding.ASCII.GetBytes("0");
-            byte[] DSID = System.Text.Encoding.ASCII.GetBytes("0");
+            byte[] MoreRoom = System.Text.Encoding.ASCII.GetBytes("");
+            byte[] SubRoom = System.Text.Encoding.ASCII.GetBytes("0");
+            byte[] TLoss = System.Text.Encoding.ASCII.GetBytes("0");
             byte[] RoomNo = System.Text.Encoding.ASCII.GetBytes(RoomNumber);
             byte[] BTime = System.Text.Encoding.ASCII.GetBytes(StartDate);
             byte[] ETime = System.Text.Encoding.ASCII.GetBytes(EndDate);
@@ -119,10 +119,7 @@ namespace evleVex
             try
             {
                 Setting.Log("WriteData() - Write card");
-                // The arguments go in by position: RoomNo, an empty array, "0", "0", start, end
-                // and card number. Their meaning comes from the order of IssueGuestCard's
-                // parameters, not from the local names.
-                result = IssueGuestCard(RoomNo, SLoss, CoID, DSID, BTime, ETime, CardNo);
+                result = IssueGuestCard(RoomNo, MoreRoom, SubRoom, TLoss, BTime, ETime, CardNo);
                 if (result != 0)
                 {
                     // Nonzero codes become text through GetError, which includes the catch below,

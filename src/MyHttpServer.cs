@@ -39,27 +39,27 @@ namespace evleVex{
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
 
-            foreach (string item in postData.Split(new char[1]
+            foreach (string field in postData.Split(new char[1]
             {
                 '&'
             }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] array = item.Split(new char[1]
+                string[] nameValue = field.Split(new char[1]
                 {
                     '='
                 }, StringSplitOptions.RemoveEmptyEntries);
-                if (array.Length >= 2)
+                if (nameValue.Length >= 2)
                 {
-                    string key = array[0];
-                    string[] array2 = array[1].Split(new char[1]
+                    string key = nameValue[0];
+                    string[] parts = nameValue[1].Split(new char[1]
                     {
                     ','
                     }, StringSplitOptions.None);
-                    foreach (string text in array2)
+                    foreach (string part in parts)
                     {
-                        string text2 = Uri.UnescapeDataString(text.Replace('+', ' '));
+                        string value = Uri.UnescapeDataString(part.Replace('+', ' '));
                         // The parts of a value with commas are joined again, so "Total,10" stays whole.
-                        dictionary[key] = dictionary.ContainsKey(key) ? dictionary[key] + "," + text2 : text2;
+                        dictionary[key] = dictionary.ContainsKey(key) ? dictionary[key] + "," + value : value;
                     }
                 }
             }
@@ -106,9 +106,9 @@ namespace evleVex{
                         result += Convert.ToChar(int.Parse(text.Substring(i + 2, 1), NumberStyles.HexNumber)).ToString();
                         i += 3;
                     }
-                    catch (Exception innerException2)
+                    catch (Exception innerException)
                     {
-                        throw new Exception("Invalid hex notation in the specified printer commands at index: " + i, innerException2);
+                        throw new Exception("Invalid hex notation in the specified printer commands at index: " + i, innerException);
                     }
                     continue;
                 }
@@ -148,8 +148,8 @@ namespace evleVex{
         private void KeySerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             int bytesToRead = SerialKeyPort.BytesToRead;
-            byte[] array = new byte[bytesToRead];
-            if (SerialKeyPort.Read(array, 0, bytesToRead) == 0)
+            byte[] received = new byte[bytesToRead];
+            if (SerialKeyPort.Read(received, 0, bytesToRead) == 0)
             {
                 return;
             }
@@ -158,7 +158,7 @@ namespace evleVex{
             {
                 if (keyCardBytesRead < 7)
                 {
-                    keyCardRead[keyCardBytesRead] = array[i];
+                    keyCardRead[keyCardBytesRead] = received[i];
                     keyCardBytesRead++;
                 }
             }
@@ -239,8 +239,8 @@ namespace evleVex{
                             case "FiscalNet":
                                 try
                                 {
-                                    var isFiscalNetOpen = (from process in Process.GetProcesses() where process.ProcessName.ToLower().StartsWith("fiscalnet") select process).ToArray();
-                                    if (isFiscalNetOpen.Length == 0)
+                                    var fiscalNetProcesses = (from process in Process.GetProcesses() where process.ProcessName.ToLower().StartsWith("fiscalnet") select process).ToArray();
+                                    if (fiscalNetProcesses.Length == 0)
                                     {
                                         throw new Exception("FiscalNet nu e pornit");
                                     }
@@ -310,22 +310,22 @@ namespace evleVex{
                                         }
                                     }
 
-                                    string data2 = ",\"TicketID\":\"" + ticketId + "\"";
+                                    string dataJSON = ",\"TicketID\":\"" + ticketId + "\"";
                                     if (i == 101)
                                     {
-                                        data2 += ",\"TicketStatus\":\"" + ticketStatus + "\"";
-                                        data2 += ",\"TicketNumber\":\"" + ticketNumber + "\"";
+                                        dataJSON += ",\"TicketStatus\":\"" + ticketStatus + "\"";
+                                        dataJSON += ",\"TicketNumber\":\"" + ticketNumber + "\"";
                                         if (ticketStatus == "0")
                                         {
-                                            data2 += ",\"ErrorNumber\":\"" + errorNumber + "\"";
-                                            data2 += ",\"ErrorMessage\":" + JsonConvert.ToString(errorMessage);
+                                            dataJSON += ",\"ErrorNumber\":\"" + errorNumber + "\"";
+                                            dataJSON += ",\"ErrorMessage\":" + JsonConvert.ToString(errorMessage);
                                         }
-                                        p.writeSuccess("text/html", data2);
+                                        p.writeSuccess("text/html", dataJSON);
                                     }
                                     else
                                     {
-                                        data2 += ",\"TicketStatus\":\"-1\"";
-                                        p.writeSuccess("text/html", data2);
+                                        dataJSON += ",\"TicketStatus\":\"-1\"";
+                                        p.writeSuccess("text/html", dataJSON);
                                     }
                                 }
                                 catch (Exception e)
@@ -432,12 +432,12 @@ namespace evleVex{
                             {
                                 try
                                 {
-                                    string STX = System.Convert.ToChar(5).ToString();
+                                    string ENQ = System.Convert.ToChar(5).ToString();
                                     string separator = System.Convert.ToChar(179).ToString();
                                     var keyCommand = dictionary[Setting.Preference.PostKeyMessage].Split('#');
-                                    string SOH = System.Convert.ToChar(2).ToString() + separator;
-                                    SOH += string.Join(separator, keyCommand);
-                                    SOH += separator + System.Convert.ToChar(3).ToString() + System.Convert.ToChar(13).ToString();
+                                    string frame = System.Convert.ToChar(2).ToString() + separator;
+                                    frame += string.Join(separator, keyCommand);
+                                    frame += separator + System.Convert.ToChar(3).ToString() + System.Convert.ToChar(13).ToString();
 
                                     if (Setting.Preference.KeyCommunicationSerial)
                                     {
@@ -445,10 +445,10 @@ namespace evleVex{
                                         if (openSerialKeyPortResult == "")
                                         {
                                             byte[] buffer = new byte[1024];
-                                            SerialKeyPort.Write(STX);
+                                            SerialKeyPort.Write(ENQ);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
                                             Encoding.UTF8.GetString(buffer);
-                                            SerialKeyPort.Write(SOH);
+                                            SerialKeyPort.Write(frame);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
                                         }
@@ -476,10 +476,10 @@ namespace evleVex{
                                             byte[] msg;
                                             byte[] buffer = new byte[1024];
                                             Encoding encoding = Encoding.GetEncoding("iso-8859-1");
-                                            msg = encoding.GetBytes(STX);
+                                            msg = encoding.GetBytes(ENQ);
                                             server.Send(msg);
                                             server.Receive(buffer);
-                                            msg = encoding.GetBytes(SOH);
+                                            msg = encoding.GetBytes(frame);
                                             server.Send(msg);
                                             server.Receive(buffer);
                                             server.Receive(buffer);
