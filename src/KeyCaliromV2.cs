@@ -621,7 +621,7 @@ namespace evleVex
             {
                 // Code 20008 means the pms-id already exists. The cards are then added to the
                 // existing booking with 202 instead, and that reply's error fields are used.
-                if (((string)(json["payload"]["error-code"] == null ? "" : json["payload"]["error-code"]).ToString()) == "20008")
+                if ((json["payload"]["error-code"] == null ? "" : json["payload"]["error-code"]).ToString() == "20008")
                 {   // The pms-id of the reservation already exists! 
                     AddCardToReservation();
                     return;
@@ -1238,7 +1238,7 @@ namespace evleVex
                 // may be longer than ReceiveBufferSize or split across TCP segments.
                 do
                 {
-                    bytes = _NwStream.Read(data, 0, (int)this._TcpClient.ReceiveBufferSize);
+                    bytes = _NwStream.Read(data, 0, this._TcpClient.ReceiveBufferSize);
                     received.AddRange(data.Take(bytes));
                     IncomingString = System.Text.Encoding.UTF8.GetString(received.ToArray());
                 }

@@ -214,7 +214,6 @@ namespace evleVex{
             try
             {
                 Console.WriteLine("POST request: {0}", p.http_url);
-                string data = p.http_url.Replace("/", "");
                 Dictionary<string, string> dictionary = ProcessPost(inputData.ReadToEnd());
                 if (p.http_url == Setting.Preference.TicketLink)
                 {
@@ -245,8 +244,6 @@ namespace evleVex{
                                         throw new Exception("FiscalNet nu e pornit");
                                     }
 
-                                    DateTime time = DateTime.UtcNow;
-                                    time.ToString("yyyyMMdd_HHmmssfff", CultureInfo.InvariantCulture);
                                     string ticketId = dictionary["docId"];
                                     if (ticketId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                                     {
@@ -447,7 +444,6 @@ namespace evleVex{
                                             byte[] buffer = new byte[1024];
                                             SerialKeyPort.Write(ENQ);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
-                                            Encoding.UTF8.GetString(buffer);
                                             SerialKeyPort.Write(frame);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
                                             SerialKeyPort.Read(buffer, 0, buffer.Length);
@@ -880,7 +876,7 @@ namespace evleVex{
                                 if(Setting.KeyVisioline.ErrorMessage != "")
                                 {
                                     string ErrorMessage = (Setting.KeyVisioline.ReceiveMessage == "") ? Setting.KeyVisioline.ErrorMessage : Setting.KeyVisioline.ReceiveMessage;
-                                    dataJSON += ",\"message\":\"" + Regex.Replace(ErrorMessage, @"\t|\n|\r", "").ToString() + "\"";
+                                    dataJSON += ",\"message\":\"" + Regex.Replace(ErrorMessage, @"\t|\n|\r", "") + "\"";
                                     p.writeReturn("error", "text/html", dataJSON);
                                 }
                                 else
