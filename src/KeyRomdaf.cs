@@ -8,8 +8,8 @@ using System.Web;
 namespace evleVex
 {
     /// <summary>
-    /// Driver for the USB encoder behind romdaf\proRFL.dll, with flagUSB fixed at 1. WriteData
-    /// reads the card first and then writes the guest data onto it.
+    /// Driver for the USB encoder behind romdaf\proRFL.dll, with flagUSB fixed at
+    /// ROMDAF_TYPE_PROUSB. WriteData reads the card first and then writes the guest data onto it.
     /// </summary>
     class KeyRomdaf
     {
@@ -39,7 +39,7 @@ namespace evleVex
 
         public KeyRomdaf()
         {
-            flagUSB = 1;
+            flagUSB = Constants.ROMDAF_TYPE_PROUSB;
         }
 
         /// <summary>
@@ -113,8 +113,8 @@ namespace evleVex
                     throw new Exception("Guest Card failure, Error Code is: " + intValue.ToString());
                 }
                 Setting.Log("WriteData() - Buzzer");
-                // flagUSB is only ever set to 1, so this branch always runs.
-                if (flagUSB == 1)
+                // flagUSB is only ever set to ROMDAF_TYPE_PROUSB, so this branch always runs.
+                if (flagUSB == Constants.ROMDAF_TYPE_PROUSB)
                 {
                     KeyRomdaf.Buzzer(flagUSB, 20);
                 }
