@@ -8,7 +8,7 @@ using Xunit;
 
 namespace evleVex.Tests
 {
-    /// <summary>Calirom and Calirom V2 key jobs (J14, J15) through the program's HTTP server against the lock-server stand-in.</summary>
+    /// <summary>Calirom and Calirom V2 key jobs through the program's HTTP server against the lock-server stand-in.</summary>
     public class CaliromTests
     {
         private static Preference CaliromV2Preference(params string[] cards)

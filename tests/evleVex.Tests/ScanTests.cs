@@ -5,7 +5,7 @@ using Xunit;
 
 namespace evleVex.Tests
 {
-    /// <summary>J21: the ID scan through the Pr22 stand-in, whose devices are folders under PR22_DEVICES.</summary>
+    /// <summary>The ID scan through the Pr22 stand-in, whose devices are folders under PR22_DEVICES.</summary>
     public class ScanTests
     {
         private static string NewDevicesFolder()
